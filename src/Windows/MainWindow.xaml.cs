@@ -340,7 +340,9 @@ public partial class MainWindow : Window
 
     private void UpdateVersionLabel()
     {
-        string environmentSuffix = string.Empty;
+        string environmentSuffix = LauncherVersion.AppBuildEnvironment == LiveEnvironmentName
+            ? string.Empty
+            : " (" + LauncherVersion.AppBuildEnvironment + ")";
         string gameSuffix = currentManifest == null
             ? string.Empty
             : $" — Game v{currentManifest.DisplayVersion}";
