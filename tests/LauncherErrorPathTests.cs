@@ -70,8 +70,9 @@ public sealed class LauncherErrorPathTests : LauncherTestBase
             partialPath, archive.Length, new Progress<DownloadProgress>());
 
         Assert.Equal(archive, File.ReadAllBytes(partialPath));
-        Assert.Contains("treating it as corrupt and restarting", TodaysLog());
-        Assert.DoesNotContain("Download attempt 1 of 3 failed", TodaysLog());
+        string log = TodaysLog();
+        Assert.Contains("treating it as corrupt and restarting", log);
+        Assert.DoesNotContain("Download attempt 1 of 3 failed", log);
     }
 
     [Fact]

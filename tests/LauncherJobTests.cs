@@ -46,8 +46,9 @@ public sealed class LauncherJobTests : LauncherTestBase
         });
 
         Assert.False(File.Exists(stalePartialPath));
-        Assert.Contains("Resuming download from byte 100.", TodaysLog());
-        Assert.DoesNotContain("did not honor the range request", TodaysLog());
+        string log = TodaysLog();
+        Assert.Contains("Resuming download from byte 100.", log);
+        Assert.DoesNotContain("did not honor the range request", log);
         Assert.Equal("2026.12.1", installService.ReadState()?.InstalledBuildVersion);
         Assert.True(installService.IsGameInstalled());
 
