@@ -123,4 +123,24 @@ public sealed class LauncherJobTests : LauncherTestBase
         Assert.False(Directory.Exists(LauncherPaths.OldGameDirectory));
         Assert.False(Directory.Exists(LauncherPaths.StagingDirectory));
     }
+
+    [Fact]
+    public void CleanupKeepsTheOldGameWhenRestoringItFails()
+    {
+        Directory.CreateDirectory(LauncherPaths.OldGameDirectory);
+        File.WriteAllText(Path.Combine(LauncherPaths.OldGameDirectory, GameExecutableFileName), "game");
+        // A file where the game folder belongs makes the restore move fail.
+        File.WriteAllText(LauncherPaths.GameDirectory, "");
+
+        GameInstallService installService = new GameInstallService();
+        string oldExecutablePath = Path.Combine(LauncherPaths.OldGameDirectory, GameExecutableFileName);
+
+        installService.CleanupStaleArtifacts();
+        Assert.True(File.Exists(oldExecutablePath));
+
+        // The next install's swap fails on the same file and must still leave the old game.
+        Directory.CreateDirectory(LauncherPaths.StagingDirectory);
+        Assert.ThrowsAny<IOException>(() => installService.SwapStagingIntoGame());
+        Assert.True(File.Exists(oldExecutablePath));
+    }
 }

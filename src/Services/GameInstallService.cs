@@ -79,10 +79,15 @@ public sealed class GameInstallService
         LogService.Info("Cleaning up stale install artifacts.");
         Directory.CreateDirectory(LauncherPaths.RootDirectory);
         Directory.CreateDirectory(LauncherPaths.DownloadsDirectory);
-        // Recovery must run before Game.old is deleted, or an interrupted swap would lose the only
+        // Recovery must run before Game.old is deleted, and Game.old is deleted only when the game
+        // folder is in place, or an interrupted swap whose restore failed would lose the only
         // remaining copy of the game.
         RecoverInterruptedSwap();
-        DeleteDirectoryIfExists(LauncherPaths.OldGameDirectory);
+        if (Directory.Exists(LauncherPaths.GameDirectory))
+        {
+            DeleteDirectoryIfExists(LauncherPaths.OldGameDirectory);
+        }
+
         DeleteDirectoryIfExists(LauncherPaths.StagingDirectory);
     }
 
@@ -174,10 +179,11 @@ public sealed class GameInstallService
     public void SwapStagingIntoGame()
     {
         LogService.Info("Swapping the staged build into the game directory.");
-        DeleteDirectoryIfExists(LauncherPaths.OldGameDirectory);
-
+        // A Game.old without a game folder is the only copy left by a failed restore, so it is
+        // kept until the new build is in place.
         if (Directory.Exists(LauncherPaths.GameDirectory))
         {
+            DeleteDirectoryIfExists(LauncherPaths.OldGameDirectory);
             Directory.Move(LauncherPaths.GameDirectory, LauncherPaths.OldGameDirectory);
         }
 
