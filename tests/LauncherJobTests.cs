@@ -127,13 +127,12 @@ public sealed class LauncherJobTests : LauncherTestBase
     [Fact]
     public void CleanupKeepsTheOldGameWhenRestoringItFails()
     {
+        string oldExecutablePath = Path.Combine(LauncherPaths.OldGameDirectory, GameExecutableFileName);
         Directory.CreateDirectory(LauncherPaths.OldGameDirectory);
-        File.WriteAllText(Path.Combine(LauncherPaths.OldGameDirectory, GameExecutableFileName), "game");
+        File.WriteAllText(oldExecutablePath, "game");
         // A file where the game folder belongs makes the restore move fail.
         File.WriteAllText(LauncherPaths.GameDirectory, "");
-
         GameInstallService installService = new GameInstallService();
-        string oldExecutablePath = Path.Combine(LauncherPaths.OldGameDirectory, GameExecutableFileName);
 
         installService.CleanupStaleArtifacts();
         Assert.True(File.Exists(oldExecutablePath));
