@@ -1,7 +1,4 @@
 using System.Windows;
-using ChronoCCGLauncher.Configuration;
-using ChronoCCGLauncher.Models;
-using ChronoCCGLauncher.Services;
 
 namespace ChronoCCGLauncher;
 

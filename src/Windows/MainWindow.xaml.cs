@@ -1,9 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net.Http;
 using System.Windows;
-using System.Windows.Controls;
 using System.Threading.Tasks;
 using ChronoCCGLauncher.Configuration;
 using ChronoCCGLauncher.Models;
