@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
 using ChronoCCGLauncher.Configuration;
+using ChronoCCGLauncher.Models;
 
 namespace ChronoCCGLauncher.Services;
 
@@ -26,7 +27,7 @@ public sealed class SelfUpdateService
     {
         try
         {
-            Models.LauncherUpdateManifest manifest = await _manifestClient.GetLauncherManifestAsync();
+            LauncherUpdateManifest manifest = await _manifestClient.GetLauncherManifestAsync();
             // Any difference, including an older version on the server, triggers an install;
             // versions are compared as exact strings.
             if (manifest.LauncherVersion == LauncherVersion.Full)

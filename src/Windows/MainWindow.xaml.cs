@@ -69,7 +69,7 @@ public partial class MainWindow : Window
 
             // Cleanup touches the disk, so it runs on a worker thread to keep the window
             // responsive during startup.
-            await System.Threading.Tasks.Task.Run(() => installService.CleanupStaleArtifacts());
+            await Task.Run(() => installService.CleanupStaleArtifacts());
 
             SetStatus("Checking for launcher updates...");
             SelfUpdateService selfUpdateService = new SelfUpdateService(manifestClient, downloadService, installService);
@@ -88,7 +88,7 @@ public partial class MainWindow : Window
             if (GameLaunchService.IsGameRunning())
             {
                 SetStatus("ChronoCCG is already running.");
-                await System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(AlreadyRunningCloseDelaySeconds));
+                await Task.Delay(TimeSpan.FromSeconds(AlreadyRunningCloseDelaySeconds));
                 Application.Current.Shutdown();
                 return;
             }
@@ -278,11 +278,11 @@ public partial class MainWindow : Window
         for (int secondsRemaining = LaunchCountdownSeconds; secondsRemaining > 0; secondsRemaining--)
         {
             SetStatus($"Launching in {secondsRemaining}...");
-            await System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(CountdownTickSeconds));
+            await Task.Delay(TimeSpan.FromSeconds(CountdownTickSeconds));
         }
         launchService.Launch(gameExecutable);
         SetStatus("Launching ChronoCCG...");
-        await System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(CountdownTickSeconds));
+        await Task.Delay(TimeSpan.FromSeconds(CountdownTickSeconds));
         Application.Current.Shutdown();
     }
 
