@@ -162,7 +162,7 @@ public partial class MainWindow : Window
         InstalledGameState? installedState = installService.ReadState();
         if (installedState != null &&
             installedState.InstalledBuildVersion == manifest.BuildVersion &&
-            installService.IsGameInstalled() /* marker alone does not guarantee the EXE/DLLs are still there */)
+            installService.IsGameInstalled())
         {
             SetStatus($"Up to date (v{manifest.DisplayVersion}).");
             await LaunchWithCountdownAsync(manifest.GameExecutable);
@@ -291,7 +291,7 @@ public partial class MainWindow : Window
         Stopwatch rateStopwatch = Stopwatch.StartNew();
         // The first report only sets the baseline. Without it, a resumed download's existing bytes
         // would count as one huge first-second rate.
-        long lastReportedBytes = -1L; // -1 = no sample yet; avoids a bogus first rate calculation
+        long lastReportedBytes = -1L;
         double megabytesPerSecond = 0.0;
 
         return new Progress<DownloadProgress>(report =>
